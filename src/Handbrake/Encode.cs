@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using NormeVio;
-using NormeVio.Properties;
 
 namespace Handbrake.Functions
 {
@@ -14,6 +13,18 @@ namespace Handbrake.Functions
     //-----------------------------------------
     public class Encode
     {
+        #region Encode fields
+        // By ProcessorPriorityLevel: 0 Low ... 4 Realtime
+        private static readonly ProcessPriorityClass[] priorityClasses =
+        {
+            ProcessPriorityClass.Idle,
+            ProcessPriorityClass.Normal,
+            ProcessPriorityClass.AboveNormal,
+            ProcessPriorityClass.High,
+            ProcessPriorityClass.RealTime
+        };
+        #endregion
+
         #region Encode methods
         public Process runCli(object s, string query)
         {
@@ -33,24 +44,8 @@ namespace Handbrake.Functions
 
             try
             {
-                switch (Settings.Default.processPriority)
-                {
-                    case ("Low"):
-                        hbProc.PriorityClass = ProcessPriorityClass.Idle;
-                        break;
-                    case ("Normal"):
-                        hbProc.PriorityClass = ProcessPriorityClass.Normal;
-                        break;
-                    case ("Above Normal"):
-                        hbProc.PriorityClass = ProcessPriorityClass.AboveNormal;
-                        break;
-                    case ("High"):
-                        hbProc.PriorityClass = ProcessPriorityClass.High;
-                        break;
-                    case ("Realtime"):
-                        hbProc.PriorityClass = ProcessPriorityClass.RealTime;
-                        break;
-                }
+                // s is the converter: its ProcessorPriorityLevel reads Settings.Default.processPriority
+                hbProc.PriorityClass = priorityClasses[((DVDVideoConverter)s).ProcessorPriorityLevel];
             }
             catch (Exception)
             {
