@@ -104,6 +104,7 @@ namespace NormeVio
         private void procOpen(object state)
 		{
             properties = new List<DVDTitleConvertProperties>();
+            thisDvd = null;
             try
             {
                 inputFile = state.ToString();
@@ -135,7 +136,7 @@ namespace NormeVio
                 
                 if (!File.Exists(hbCliPath))
                 {
-                    streamOpenWriter = new StreamWriter(File.OpenWrite(dvdInfoPath));
+                    streamOpenWriter = File.AppendText(dvdInfoPath);
                     streamOpenWriter.WriteLine("\nCan not find HandBrakeCLI.exe\n");
                     streamOpenWriter.Close();
                     lastErrorCode = errorCode.NoConverterFile;
@@ -216,6 +217,7 @@ namespace NormeVio
                 }
 		
                 title = null;
+                titleIndex = -1;
                 hbProcOpen = null;
                 prState = processState.OpenEnd;
             }
@@ -314,7 +316,10 @@ namespace NormeVio
             {
                 string strOut = outLine.Data;
 
-                streamOpenWriter.WriteLine(strOut);
+                lock (streamOpenWriter)
+                {
+                    streamOpenWriter.WriteLine(strOut);
+                }
 
                 if (strOut.Contains("dvd: ifoOpen failed"))
                 {
@@ -377,7 +382,10 @@ namespace NormeVio
             {
                 string strOut = outLine.Data;
 
-                streamOpenWriter.WriteLine(strOut);
+                lock (streamOpenWriter)
+                {
+                    streamOpenWriter.WriteLine(strOut);
+                }
 
                 if (strOut.Contains("dvd: ifoOpen failed"))
                 {
@@ -449,7 +457,7 @@ namespace NormeVio
 
                 if (!File.Exists(hbCliPath))
                 {
-                    streamOpenWriter = new StreamWriter(File.OpenWrite(dvdInfoPath));
+                    streamOpenWriter = File.AppendText(dvdInfoPath);
                     streamOpenWriter.WriteLine("\nCan not find HandbrakeCLI.exe\n");
                     streamOpenWriter.Close();
                     lastErrorCode = errorCode.NoConverterFile;
@@ -513,15 +521,20 @@ namespace NormeVio
                 cliObj.addCLIQueryToLog(cliQuery, saveLogPath);
                 saveLog();
 
-                cliObj.afterEncodeAction();
+                if (lastErrorCode != errorCode.Canceled)
+                {
+                    cliObj.afterEncodeAction();
 
-                prState = processState.SaveEnd;
+                    prState = processState.SaveEnd;
+                }
             }
             catch (Exception ex)
             {
-                streamOpenWriter = new StreamWriter(File.OpenWrite(dvdInfoPath));
+                streamOpenWriter = File.AppendText(dvdInfoPath);
                 streamOpenWriter.WriteLine(ex.ToString());
                 streamOpenWriter.Close();
+                lastErrorCode = errorCode.SaveFailed;
+                prState = processState.Null;
             }
 		}
 
@@ -934,7 +947,8 @@ namespace NormeVio
             RegistryKey k = Registry.ClassesRoot.OpenSubKey(sb.ToString(), true);
             k.DeleteSubKey("Control", false);
             RegistryKey inprocServer32 = k.OpenSubKey("InprocServer32", true);
-            k.DeleteSubKey("CodeBase", false);
+            inprocServer32.DeleteValue("CodeBase", false);
+            inprocServer32.Close();
             k.Close();
         }
         #endregion
@@ -1143,8 +1157,9 @@ namespace NormeVio
             // Next open up InprocServer32
             RegistryKey inprocServer32 = k.OpenSubKey("InprocServer32", true);
 
-            // And delete the CodeBase key, again not throwing if missing
-            k.DeleteSubKey("CodeBase", false);
+            // And delete the CodeBase value, again not throwing if missing
+            inprocServer32.DeleteValue("CodeBase", false);
+            inprocServer32.Close();
 
             // Finally close the main key
             k.Close();

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Handbrake.Parsing;
 using Microsoft.Win32;
 using NormeVio;
@@ -47,6 +48,13 @@ namespace NormeVio.Tests
                 Path.Combine(folder, "VIDEO_TS", "VTS_01_1.VOB"),
                 new byte[] { 0x00, 0x00, 0x01, 0xE0, 0x00, 0x00, 0x18 });
             Assert.Equal(1, Sample.Open(folder).GetLastError());
+
+            // A failed open leaves none of the last disc's titles behind.
+            DVDVideoConverter reopened = Sample.Open(Sample.Dvd);
+            reopened.Open(Path.Combine(folder, "missing"));
+            Sample.Wait(reopened, 2);
+            Assert.Equal(-1, reopened.GetTitleCount());
+            Assert.Null(reopened.GetTitleConvertPropertiesAt(0));
 
             string text = Path.Combine(folder, "notes.txt");
             File.WriteAllText(text, "not a video");
@@ -187,6 +195,13 @@ namespace NormeVio.Tests
             {
                 File.Move(Sample.HandBrakeCli + ".off", Sample.HandBrakeCli);
             }
+
+            // The encode log can't be written: the save ends as failed.
+            converter.saveLogPath = Path.Combine(folder, "missing", "hb_encode_log.dat");
+            converter.Save(Path.Combine(folder, "title1.mp4"));
+            Sample.Wait(converter, 4);
+            Assert.Equal(1, converter.ProcessState);
+            Assert.Equal(8, converter.GetLastError());
         }
 
         [Fact]
@@ -207,6 +222,10 @@ namespace NormeVio.Tests
             Assert.Empty(Sample.HandBrakeCliProcesses());
             // The canceled conversion's query: a target size over 4000 MB asks for a 64-bit MP4.
             Sample.WaitFor(() => Sample.ScanLogHolds(" -S 4001 -4 "));
+            // The canceled conversion's thread, once it has saved the log, leaves the canceled state as it is.
+            Thread.Sleep(500);
+            Assert.Equal(1, converter.ProcessState);
+            Assert.Equal(3, converter.GetLastError());
         }
 
         [Fact]
