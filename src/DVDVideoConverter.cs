@@ -818,7 +818,7 @@ namespace NormeVio
 
                     for (int i = 0; i < thisDvd.Titles.Count; i++)
                     {
-                        if ((object)thisDvd.Titles[i] == (object)value)
+                        if (thisDvd.Titles[i] == value)
                         {
                             title = value;
                             titleIndex = i;
