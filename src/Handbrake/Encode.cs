@@ -26,7 +26,7 @@ namespace Handbrake.Functions
         #endregion
 
         #region Encode methods
-        public Process runCli(object s, string query)
+        public Process runCli(DVDVideoConverter converter, string query)
         {
             string location = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             Process hbProc = new Process();
@@ -44,8 +44,8 @@ namespace Handbrake.Functions
 
             try
             {
-                // s is the converter: its ProcessorPriorityLevel reads Settings.Default.processPriority
-                hbProc.PriorityClass = priorityClasses[((DVDVideoConverter)s).ProcessorPriorityLevel];
+                // ProcessorPriorityLevel reads Settings.Default.processPriority
+                hbProc.PriorityClass = priorityClasses[converter.ProcessorPriorityLevel];
             }
             catch (Exception)
             {
